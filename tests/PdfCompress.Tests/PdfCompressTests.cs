@@ -98,12 +98,15 @@ public class PdfCompressTests
         string src = MakePdf(Path.Combine(dir, "in.pdf"), jpg, jpg, png);
         string outPath = Path.Combine(dir, "out.pdf");
 
-        PdfDictionary pngBefore;
-        var before = PdfReader.Open(src, PdfDocumentOpenMode.Import);
-        pngBefore = PageImage(before, 2);
+        // Old decode entries on the JPEG must not survive its re-encoding.
+        var before = PdfReader.Open(src, PdfDocumentOpenMode.Modify);
+        var jpgBefore = PageImage(before, 0);
+        jpgBefore.Elements["/Decode"] = new PdfArray(before, new PdfInteger(0), new PdfInteger(1), new PdfInteger(0), new PdfInteger(1), new PdfInteger(0), new PdfInteger(1));
+        jpgBefore.Elements["/Interpolate"] = new PdfBoolean(true);
+        var pngBefore = PageImage(before, 2);
         string pngFilter = pngBefore.Elements.GetName("/Filter");
         byte[] pngBytes = pngBefore.Stream.Value;
-        before.Close();
+        before.Save(src);
 
         new PdfCompressForm().Compress(src, outPath, 1000, 72);
 
@@ -117,6 +120,7 @@ public class PdfCompressTests
             Assert.Equal(1000, d.Elements.GetInteger("/Width"));
             Assert.Equal(500, d.Elements.GetInteger("/Height"));
             Assert.Equal(new Size(1000, 500), JpegSize(d));
+            Assert.False(d.Elements.ContainsKey("/Decode") || d.Elements.ContainsKey("/Interpolate"));
         }
         var other = PageImage(doc, 2);
         Assert.NotEqual("/DCTDecode", pngFilter);
