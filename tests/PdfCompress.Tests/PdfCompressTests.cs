@@ -161,7 +161,7 @@ public class PdfCompressTests
         {
             form.Show();
             var go = form.Find<Button>(b => b.Text == "开始压缩");
-            var status = form.Find<Label>(l => true);
+            var status = form.Find<Label>(l => true); // the status line is the last label added
 
             go.PerformClick();
             Assert.Equal("先选择一个 PDF（也可以直接把文件拖进窗口）。", status.Text);
