@@ -170,11 +170,14 @@ namespace GreenToolbox
 
             int done = 0, skipped = 0, failed = 0;
             var report = new StringBuilder();
-            foreach (var src in files)
+            string firstOut = null;
+            // A copy is walked, because a pick or drop during DoEvents below replaces files.
+            foreach (var src in files.ToArray())
             {
                 // The output sits beside the source, and a file with the same target name is
                 // overwritten. For example, C:\a\report.pdf becomes C:\a\report_已压缩.pdf.
                 string outPath = TargetPath(src);
+                DateTime outStamp = File.GetLastWriteTimeUtc(outPath);
                 try
                 {
                     long srcSize = new FileInfo(src).Length;
@@ -193,6 +196,7 @@ namespace GreenToolbox
                     else
                     {
                         done++;
+                        if (firstOut == null) firstOut = outPath;
                         // Integer arithmetic truncates the ratio before the subtraction. For
                         // example, 1,000,000 → 400,000 bytes gives 100 - 40 = 60%, and 1,000,000 →
                         // 333,333 gives 100 - 33 = 67%.
@@ -203,9 +207,10 @@ namespace GreenToolbox
                 catch (Exception ex)
                 {
                     failed++;
-                    // A partial output from the failing file is removed. Errors from the delete
+                    // A partial output from the failing file is removed; an earlier output that
+                    // this run never wrote keeps its time stamp and stays. Errors from the delete
                     // itself are ignored so they do not replace the original exception message.
-                    try { if (File.Exists(outPath)) File.Delete(outPath); } catch { }
+                    try { if (File.Exists(outPath) && File.GetLastWriteTimeUtc(outPath) != outStamp) File.Delete(outPath); } catch { }
                     report.AppendLine(Path.GetFileName(src) + "：失败（" + ex.Message + "）");
                     lblStatus.Text = "失败 " + Path.GetFileName(src) + "：" + ex.Message;
                 }
@@ -226,7 +231,7 @@ namespace GreenToolbox
                 var r = MessageBox.Show(report.ToString() + "\r\n要打开输出文件夹吗？", "压缩完成", MessageBoxButtons.YesNo, MessageBoxIcon.Information);
                 if (r == DialogResult.Yes)
                 {
-                    try { System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + TargetPath(files[0]) + "\""); } catch { }
+                    try { System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + firstOut + "\""); } catch { }
                 }
             }
         }

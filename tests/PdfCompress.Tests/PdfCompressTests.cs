@@ -179,6 +179,8 @@ public class PdfCompressTests
                     if (f != form) f.Close();
             };
             timer.Start();
+            // A drop while the batch runs (at its first DoEvents) replaces the selection, not the batch.
+            form.BeginInvoke(new Action(() => form.Drop(small)));
             go.PerformClick();
             timer.Stop();
 
