@@ -150,8 +150,7 @@ namespace GreenToolbox
         {
             if (b >= 1024 * 1024)
             {
-                double m = b / 1024.0 / 1024.0;
-                return m.ToString("0.##") + " MB";
+                return (b / 1024.0 / 1024.0).ToString("0.##") + " MB";
             }
             return (b / 1024.0).ToString("0.#") + " KB";
         }
@@ -224,7 +223,7 @@ namespace GreenToolbox
             var msg = "压缩 " + done + " 个";
             if (skipped > 0) msg += "，跳过 " + skipped + " 个（已是精简状态）";
             if (failed > 0) msg += "，失败 " + failed + " 个";
-            lblStatus.Text = msg + "。" + (report.Length > 0 ? "" : "");
+            lblStatus.Text = msg + "。";
 
             if (done > 0)
             {
@@ -320,8 +319,7 @@ namespace GreenToolbox
         private static bool TryRecompressImage(PdfDictionary d, int maxSide, int quality)
         {
             if (d.Elements.ContainsKey("/SMask") || d.Elements.ContainsKey("/Mask")) return false;
-            string f = d.Elements.GetName("/Filter");
-            if (f != "/DCTDecode") return false;
+            if (d.Elements.GetName("/Filter") != "/DCTDecode") return false;
 
             int w = d.Elements.GetInteger("/Width");
             int h = d.Elements.GetInteger("/Height");
@@ -338,7 +336,7 @@ namespace GreenToolbox
 
             // Example: a 2400x1600 image at maxSide 1600 gives scale 1600/2400 ≈ 0.667, so the new
             // size is 1600x1067 (1066.67 rounded). The self-test expects exactly this result.
-            double scale = (double)Math.Min(1.0, (double)maxSide / Math.Max(w, h));
+            double scale = Math.Min(1.0, (double)maxSide / Math.Max(w, h));
             // Images already within maxSide are left unchanged. The self-test checks that a
             // 400x300 image stays 400x300.
             if (scale >= 1.0) return false; // 本来就够小，不放大重采样（放大没有省，反而糊）
@@ -393,7 +391,7 @@ namespace GreenToolbox
                 foreach (var c in ImageCodecInfo.GetImageEncoders())
                     if (c.FormatID == ImageFormat.Jpeg.Guid) jpg = c;
                 EncoderParameters ep = new EncoderParameters(1);
-                ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality);
+                ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, quality);
                 using (var ms = new MemoryStream())
                 {
                     bmp.Save(ms, jpg, ep);
