@@ -56,8 +56,8 @@ namespace GreenToolbox
             DragDrop += OnDragDrop;
 
             int x = 16, y = 14;
-            var lbl0 = new Label { Text = "把 PDF 里的图片降采样重新压缩，扫描件、拍照件最能压。原文件不动，结果存为 原名_已压缩.pdf", AutoSize = true, ForeColor = COL_GRAY, Location = new Point(x, y) };
-            Controls.Add(lbl0);
+            var lblIntro = new Label { Text = "把 PDF 里的图片降采样重新压缩，扫描件、拍照件最能压。原文件不动，结果存为 原名_已压缩.pdf", AutoSize = true, ForeColor = COL_GRAY, Location = new Point(x, y) };
+            Controls.Add(lblIntro);
             y += 28;
 
             txtFile = new TextBox { Location = new Point(x, y), Size = new Size(600, 26), ReadOnly = true, BackColor = COL_PANEL };
@@ -75,8 +75,8 @@ namespace GreenToolbox
             Controls.Add(cmbLevel);
             y += 46;
 
-            var lbl1 = new Label { Text = "诚实说明：压缩只对“图片型”内容生效（扫描件、拍照、图片导出的 PDF）。纯文字矢量 PDF 本来就小，压不动时会明确告诉你、不会硬塞一个更大的文件给你。", AutoSize = false, Size = new Size(728, 44), ForeColor = COL_GRAY, Location = new Point(x, y) };
-            Controls.Add(lbl1);
+            var lblNote = new Label { Text = "诚实说明：压缩只对“图片型”内容生效（扫描件、拍照、图片导出的 PDF）。纯文字矢量 PDF 本来就小，压不动时会明确告诉你、不会硬塞一个更大的文件给你。", AutoSize = false, Size = new Size(728, 44), ForeColor = COL_GRAY, Location = new Point(x, y) };
+            Controls.Add(lblNote);
             y += 56;
 
             btnGo = new Button { Text = "开始压缩", Location = new Point(x, y), Size = new Size(200, 38), BackColor = COL_GREEN, ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
@@ -137,16 +137,16 @@ namespace GreenToolbox
             long total = 0;
             foreach (var f in files) total += new FileInfo(f).Length;
             if (files.Count == 1)
-                txtFile.Text = files[0] + "  （" + Kb(total) + "）";
+                txtFile.Text = files[0] + "  （" + FormatSize(total) + "）";
             else
-                txtFile.Text = "已选 " + files.Count + " 个 PDF，共 " + Kb(total);
+                txtFile.Text = "已选 " + files.Count + " 个 PDF，共 " + FormatSize(total);
         }
 
         /// <summary>
         /// Sizes from 1 MiB upward are shown in MB, and smaller ones in KB. For example, 1536 →
         /// "1.5 KB" and 1048576 → "1 MB".
         /// </summary>
-        private string Kb(long b)
+        private string FormatSize(long b)
         {
             if (b >= 1024 * 1024)
             {
@@ -189,7 +189,7 @@ namespace GreenToolbox
                     {
                         File.Delete(outPath);
                         skipped++;
-                        report.AppendLine(Path.GetFileName(src) + "：压不动（" + Kb(srcSize) + "），未生成文件");
+                        report.AppendLine(Path.GetFileName(src) + "：压不动（" + FormatSize(srcSize) + "），未生成文件");
                         lblStatus.Text = Path.GetFileName(src) + " 已是精简状态，跳过";
                     }
                     else
@@ -199,8 +199,8 @@ namespace GreenToolbox
                         // Integer arithmetic truncates the ratio before the subtraction. For
                         // example, 1,000,000 → 400,000 bytes gives 100 - 40 = 60%, and 1,000,000 →
                         // 333,333 gives 100 - 33 = 67%.
-                        report.AppendLine(Path.GetFileName(src) + "：" + Kb(srcSize) + " → " + Kb(outSize) + "（省 " + (100 - outSize * 100 / srcSize) + "%）");
-                        lblStatus.Text = Path.GetFileName(src) + "：" + Kb(srcSize) + " → " + Kb(outSize);
+                        report.AppendLine(Path.GetFileName(src) + "：" + FormatSize(srcSize) + " → " + FormatSize(outSize) + "（省 " + (100 - outSize * 100 / srcSize) + "%）");
+                        lblStatus.Text = Path.GetFileName(src) + "：" + FormatSize(srcSize) + " → " + FormatSize(outSize);
                     }
                 }
                 catch (Exception ex)
@@ -605,12 +605,12 @@ namespace GreenToolbox
             _lines.Add("");
             if (_fail == 0) _lines.Add("结果：共 " + (_pass + _fail) + " 项，全部通过 ✓");
             else _lines.Add("结果：共 " + (_pass + _fail) + " 项，通过 " + _pass + "，失败 " + _fail + " ✗");
-            string report2 = string.Join("\r\n", _lines.ToArray());
-            Console.WriteLine(report2);
+            string summary = string.Join("\r\n", _lines.ToArray());
+            Console.WriteLine(summary);
             // UTF8Encoding(true) writes a BOM so the Chinese report text is detected correctly
             // when opened. A failed write is ignored, because the report has already gone to the
             // console.
-            try { File.WriteAllText(Path.Combine(Directory.GetCurrentDirectory(), "selftest-pdfcompress.txt"), report2, new UTF8Encoding(true)); } catch { }
+            try { File.WriteAllText(Path.Combine(Directory.GetCurrentDirectory(), "selftest-pdfcompress.txt"), summary, new UTF8Encoding(true)); } catch { }
             // The process exit code is 0 only when every check passed, and 1 otherwise.
             return _fail == 0 ? 0 : 1;
         }
